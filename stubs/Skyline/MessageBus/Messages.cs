@@ -1,5 +1,6 @@
 // Stand-in for the message bus library's message types. A message travels as camelCase JSON; its
 // type name, reply-to queue, correlation id and API key travel as AMQP properties.
+using System;
 using System.Text;
 using NationalInstruments.Skyline.MessageBus.Auth;
 using NationalInstruments.Skyline.MessageBus.Interfaces;
@@ -94,6 +95,8 @@ namespace NationalInstruments.Skyline.MessageBus
     /// <summary>A message as it came off the bus, before it is read as its type.</summary>
     public class GenericMessage
     {
+        private readonly Lazy<Error?> _error;
+
         public GenericMessage(string? type, byte[] body, string? replyTo, string? correlationId, string? apiKey, AuthResult? authResult)
         {
             Type = type;
@@ -102,6 +105,7 @@ namespace NationalInstruments.Skyline.MessageBus
             CorrelationId = correlationId;
             ApiKey = apiKey;
             AuthResult = authResult ?? new AuthResult();
+            _error = new Lazy<Error?>(() => To<Message>().Error);
         }
 
         public string? Type { get; }
@@ -110,7 +114,7 @@ namespace NationalInstruments.Skyline.MessageBus
         public string? CorrelationId { get; }
         public string? ApiKey { get; }
         public AuthResult AuthResult { get; }
-        public Error? Error => To<Message>().Error;
+        public Error? Error => _error.Value;
         public bool HasError => Error != null;
 
         /// <summary>Reads the body as T; a request also gets the transport's key, auth result and routing.</summary>
