@@ -74,8 +74,7 @@ namespace NationalInstruments.Skyline.TagSubscription
             // TrySetConfiguration, and only when timeouts are not disabled.
             _heartbeatProcessingTimer = new System.Timers.Timer() { AutoReset = true, Interval = HeartbeatThreadBaseInterval.TotalMilliseconds };
             _batchIntervalTimer = new System.Timers.Timer() { AutoReset = true, Interval = BatchTimerBaseInterval.TotalMilliseconds };
-            // The batch timer runs before the store exists, so ticks before configuration would
-            // reach a null _store.
+            // The batch timer runs before the store exists; ticks before configuration do nothing.
             _batchIntervalTimer.Elapsed += (s, e) => BatchIntervalTimer();
 
             _batchIntervalTimer.Start();
@@ -96,12 +95,12 @@ namespace NationalInstruments.Skyline.TagSubscription
         /// <param name="sections">List of configuration sections</param>
         protected override Error TrySetConfiguration(List<SectionKeyValues> sections)
         {
-            // Falls back to one minute when no section exists; in that case the heartbeat timer is
-            // never started, so nothing expires.
+            // Falls back to one minute, with the timeout enabled, when no section or key exists: a
+            // missing section reads as an empty one.
             TimeSpan subscriptionTimeout = DefaultSubscriptionTimeout;
 
             //Get config values
-            var configDictionary = ConfigurationManagerService.GetSection(sections, Name);
+            var configDictionary = ConfigurationManagerService.GetSection(sections, Name) ?? new Dictionary<string, string>();
             if (configDictionary != null)
             {
                 // The config value is in seconds; for example, 90 gives a 1.5 minute timeout. The
@@ -185,7 +184,7 @@ namespace NationalInstruments.Skyline.TagSubscription
         /// </summary>
         private void BatchIntervalTimer()
         {
-            _store.SendBatchUpdates();
+            _store?.SendBatchUpdates();
         }
 
         /// <summary>

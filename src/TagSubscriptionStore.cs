@@ -428,7 +428,8 @@ namespace NationalInstruments.Skyline.TagSubscription
                             var updates = new List<UpdateWithAggregatesAndMetadata>();
                             foreach (var tag in subscription.Tags)
                             {
-                                if (!subscription.NonexistentTags.Contains(tag.Path) && _tagRecords.TryGetValue(tag, out var tagRecord))
+                                if (!subscription.NonexistentTags.Contains(tag.Path) && _tagRecords.TryGetValue(tag, out var tagRecord) &&
+                                    subscription.TagsDictionary.TryGetValue(tag.Path, out var tagData))
                                 {
                                     lock (tagRecord)
                                     {
@@ -436,7 +437,7 @@ namespace NationalInstruments.Skyline.TagSubscription
 
                                         var valueUpdate = new UpdateWithAggregatesAndMetadata
                                         {
-                                            Tag = subscription.TagsDictionary[tag.Path],
+                                            Tag = tagData,
                                             Updates = new List<TimestampedValueWithAggregate>
                                             {
                                                 new TimestampedValueWithAggregate
@@ -674,7 +675,7 @@ namespace NationalInstruments.Skyline.TagSubscription
                 }
             }
             // The push happens after the locks are released. PushImmediateUpdates takes them
-            // again, so a subscription removed in between is still pushed using the stale object.
+            // again and skips a subscription removed in between.
             PushImmediateUpdates(immediateUpdates);
         }
 
@@ -688,6 +689,7 @@ namespace NationalInstruments.Skyline.TagSubscription
                 {
                     foreach (var subscription in immediateUpdates.Keys)
                     {
+                        if (!_subscriptions.ContainsKey(subscription.SubscriptionId)) continue;
                         // A null set comes from NotifyTagsDeleted. It means "push now" with no
                         // newly changed tags, so an UpdatesOnly subscription sends only tags
                         // already in UpdatedTags.
@@ -697,7 +699,9 @@ namespace NationalInstruments.Skyline.TagSubscription
                         {
                             foreach (var tag in subscription.Tags)
                             {
-                                if (!subscription.NonexistentTags.Contains(tag.Path))
+                                // A tag created by ingestion has no metadata until the tag
+                                // service announces it, and is skipped until then.
+                                if (!subscription.NonexistentTags.Contains(tag.Path) && subscription.TagsDictionary.TryGetValue(tag.Path, out var tagData))
                                 {
                                     if (!subscription.Options.UpdatesOnly || newTags.Contains(tag.Path) || subscription.UpdatedTags.Contains(tag.Path))
                                     {
@@ -709,7 +713,7 @@ namespace NationalInstruments.Skyline.TagSubscription
                                         {
                                             var valueUpdate = new UpdateWithAggregatesAndMetadata
                                             {
-                                                Tag = subscription.TagsDictionary[tag.Path],
+                                                Tag = tagData,
                                                 Updates = new List<TimestampedValueWithAggregate>
                                                 {
                                                     new TimestampedValueWithAggregate
@@ -822,17 +826,6 @@ namespace NationalInstruments.Skyline.TagSubscription
                 LastHeartbeatAt = DateTime.UtcNow,
                 IntervalCounter = options.BatchIntervalSeconds
             };
-            // The batch timer only runs while at least one BatchInterval subscription exists. The
-            // count goes 0 to 1 here to unpause it, and UnsubscribeCore takes it back to 0 to
-            // pause it. These updates happen outside any lock, unlike the dictionaries.
-            if (subscription.Options.UpdateMode == UpdateMode.BatchInterval)
-            {
-                _batchIntervalSubscriptionCount++;
-                if (_batchIntervalSubscriptionCount == 1)
-                {
-                    _batchIntervalPaused = false;
-                }
-            }
             var queryResponse = tagInfoResponse.ToTagInfoQueryTagsResponse();
 
             foreach (var tag in queryResponse.Tags)
@@ -886,9 +879,8 @@ namespace NationalInstruments.Skyline.TagSubscription
                             if (currentValuesResponse == null)
                             {
                                 // Returning here leaves nothing registered: the subscription is
-                                // only added to _subscriptions after the tag loop below. The batch
-                                // interval count has already been raised above, though, and it is
-                                // not lowered on this path.
+                                // only added to _subscriptions, and the batch interval count
+                                // raised, after the tag loop below.
                                 return new ResultTuple<string>(new Error(TagErrorCodes.TagCurrentValueServiceFailedToRespond));
                             }
                             if (currentValuesResponse.HasError)
@@ -950,6 +942,17 @@ namespace NationalInstruments.Skyline.TagSubscription
                         // The subscription becomes visible only after all of its tags and records
                         // exist. Because of that, ingestion and push never look up a subscription
                         // whose tags are missing from _subscribedTags or _tagRecords.
+                        // The batch timer only runs while at least one BatchInterval subscription
+                        // exists. The count goes 0 to 1 here to unpause it, and UnsubscribeCore
+                        // takes it back to 0 to pause it, both under the _subscriptions lock.
+                        if (subscription.Options.UpdateMode == UpdateMode.BatchInterval)
+                        {
+                            _batchIntervalSubscriptionCount++;
+                            if (_batchIntervalSubscriptionCount == 1)
+                            {
+                                _batchIntervalPaused = false;
+                            }
+                        }
                         _subscriptions[subscriptionId] = subscription;
                     }
                 }

@@ -234,6 +234,11 @@ namespace TagSubscription.Tests
 
             Assert.NotNull(client.Push(u => u.SubscriptionId == auto && Value(u, "a") == "2"));
             Assert.Null(client.Push(u => u.SubscriptionId == poll, seconds: 2));
+
+            // A tag first seen in the ingestion, with no announcement before it, is pushed as created.
+            var created = client.SubscribeId(_workspace, UpdateMode.Auto, "c");
+            client.Ingest(_workspace, Client.At(1), ("c", "3"));
+            Assert.Equal("c", client.Push(u => u.SubscriptionId == created)?.CreatedTags.Single());
         }
 
         [Fact]
