@@ -48,7 +48,7 @@ namespace NationalInstruments.Skyline.TagSubscription
         /// <summary>
         /// Constructor
         /// </summary>
-        /// <param name="store">TagSubscribeCommunicatorStore</param>
+        /// <param name="store">TagSubscriptionStore</param>
         /// <param name="logger">Logger used to write logs from the message subscriber objects created with this service.</param>
         public AmqpCommunicator(TagSubscriptionStore store, ITraceLogger logger) : base(GetServiceBuilder())
         {

@@ -56,7 +56,7 @@ namespace NationalInstruments.Skyline.TagSubscription
         }
 
         /// <summary>
-        /// Checks equality with two TagInWorkpace
+        /// Checks equality with two TagInWorkspace
         /// </summary>
         /// <param name="left"></param>
         /// <param name="right"></param>
@@ -68,7 +68,7 @@ namespace NationalInstruments.Skyline.TagSubscription
         }
 
         /// <summary>
-        /// Checks non-equality with two TagInWorkpace
+        /// Checks non-equality with two TagInWorkspace
         /// </summary>
         /// <param name="left"></param>
         /// <param name="right"></param>

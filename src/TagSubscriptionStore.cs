@@ -1121,7 +1121,7 @@ namespace NationalInstruments.Skyline.TagSubscription
             // rebound to the socket that sent it.
             var invalidSubscriptionIds = ProcessSubscriptionHeartbeat(request.ReplyTo, websocketSubscriptionHeartbeatRequestBody.SubscriptionIds, request.AuthResult);
 
-            var unsubscribeResponse = new TagSubscriptionCommunicatorSubscriptionHeartbeatResponseBody
+            var heartbeatResponse = new TagSubscriptionCommunicatorSubscriptionHeartbeatResponseBody
             {
                 InvalidSubscriptionIds = invalidSubscriptionIds,
             };
@@ -1131,7 +1131,7 @@ namespace NationalInstruments.Skyline.TagSubscription
                 MessageHeader = websocketRequest.MessageHeader,
                 Success = true,
                 Message = "Heartbeat",
-                MessageBody = unsubscribeResponse,
+                MessageBody = heartbeatResponse,
             };
 
             return JsonConvert.SerializeObject(response, JsonSettings);
