@@ -605,7 +605,7 @@ namespace NationalInstruments.Skyline.TagSubscription
                                         // batch delivered out of order therefore still ends on its
                                         // latest value. Example: with a stored value at 10:00,
                                         // updates at 09:59 and 10:01 keep only the 10:01 value.
-                                        foreach (var recentUpdate in update.Updates.ToList().OrderBy(u => u.Timestamp))
+                                        foreach (var recentUpdate in update.Updates.OrderBy(u => u.Timestamp))
                                         {
                                             if (tagRecord.MostRecentlyUpdatedAt == null || recentUpdate.Timestamp > tagRecord.MostRecentlyUpdatedAt)
                                             {
@@ -627,7 +627,7 @@ namespace NationalInstruments.Skyline.TagSubscription
                                                     // immediate push; other modes wait for the batch
                                                     // timer or a query.
                                                     if (_subscriptions.TryGetValue(id, out var subscription) && 
-                                                        _subscriptions[id].Options.UpdateMode == UpdateMode.Auto)
+                                                        subscription.Options.UpdateMode == UpdateMode.Auto)
                                                     {
                                                         if (immediateUpdates.TryGetValue(subscription, out var tags))
                                                         {
@@ -816,7 +816,7 @@ namespace NationalInstruments.Skyline.TagSubscription
             {
                 SubscriptionId = subscriptionId,
                 Alias = alias,
-                Tags = new HashSet<TagInWorkspace>(tags.Select<string, TagInWorkspace>(t => new TagInWorkspace(t, workspace))),
+                Tags = new HashSet<TagInWorkspace>(tags.Select(t => new TagInWorkspace(t, workspace))),
                 Workspace = workspace,
                 Owner = authResult.User?.Id,
                 TagsDictionary = new Dictionary<string, Tag>(),
